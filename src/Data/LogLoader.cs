@@ -48,7 +48,7 @@ public static class LogLoader
         // exception is what triggers the Latin-1 retry, and Latin-1 maps every byte, so the
         // fallback cannot fail.
         try { text = new UTF8Encoding(false, true).GetString(bytes); }
-        catch (DecoderFallbackException) { text = Encoding.Latin1.GetString(bytes); }
+        catch (DecoderFallbackException) { text = Encoding.GetEncoding(28591).GetString(bytes); }
         // A BOM left at the front would stick to the first header name and break matches such as
         // "Time" or the "sep=" prefix.
         if (text.Length > 0 && text[0] == '\uFEFF') text = text.Substring(1);

@@ -273,7 +273,7 @@ public sealed class MainForm : Form
         _cboX.SelectedIndexChanged += (s, e) =>
         {
             if (_suppressChecks || _table == null || _cboX.SelectedItem == null) return;
-            _chart.SetXColumn((string)_cboX.SelectedItem, keepZoom: true);
+            _chart.SetXColumn((string)_cboX.SelectedItem, resetView: false);
             FillChannelList();
         };
         barTop.Controls.Add(_cboX);
@@ -360,7 +360,6 @@ public sealed class MainForm : Form
             BackColor = Theme.Input,
             ForeColor = Theme.TextBright,
             BorderStyle = BorderStyle.FixedSingle,
-            PlaceholderText = "Filter…",
             Margin = new Padding(2, 2, 2, 6)
         };
         _txtFilter.TextChanged += (s, e) => FillChannelList();
@@ -666,7 +665,7 @@ public sealed class MainForm : Form
             StopWatching();
             return;
         }
-        using var dlg = new FolderBrowserDialog { Description = "Select a folder to watch for new logs (*.csv, *.tsv, *.txt)", UseDescriptionForTitle = true };
+        using var dlg = new FolderBrowserDialog { Description = "Select a folder to watch for new logs (*.csv, *.tsv, *.txt)" };
         if (_table != null)
         {
             try { dlg.SelectedPath = Path.GetDirectoryName(_table.SourcePath); }

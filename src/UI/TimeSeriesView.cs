@@ -5,6 +5,7 @@ using ScottPlot.Plottables;
 using ScottPlot.WinForms;
 using Button = System.Windows.Forms.MouseButtons;
 using Color = System.Drawing.Color;
+using Rectangle = System.Drawing.Rectangle;
 using ToolStripItem = System.Windows.Forms.ToolStripItem;
 using SolvaLin.Data;
 using WinFormsLabel = System.Windows.Forms.Label;
