@@ -16,7 +16,7 @@ public static class LogLoader
     public static LogTable Load(string path)
     {
         string[] raw = ReadAllLinesSmart(path);
-        if (raw.Length == 0) throw new InvalidDataException("The file is empty.");
+        if (raw.All(string.IsNullOrWhiteSpace)) throw new InvalidDataException("The file is empty.");
         string[] header;
         List<string> data;
         char delim;

@@ -817,7 +817,7 @@ public sealed class MainForm : Form
             "Double-click\tReset zoom\n" +
             "Right-click\tMenu (reset, save/copy image)\n\n" +
             "Keyboard (click a chart first)\n\n" +
-            "← / →\t\tPan (Ctrl = half a screen)\n" +
+            "← / →\t\tPan (Shift = half a screen)\n" +
             "PgUp / PgDn\tPan a full screen\n" +
             "Home / End\tJump to start / end\n" +
             "+ / −\t\tZoom in / out\n" +
