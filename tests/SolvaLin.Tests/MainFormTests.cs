@@ -38,12 +38,6 @@ public class MainFormTests
 
     private static List<FormsPlot> Plots(Form f) => Ui.All(Ui.Find<TimeSeriesView>(f)).OfType<FormsPlot>().ToList();
 
-    private static (double Min, double Max) ViewX(Form f)
-    {
-        var limits = Plots(f)[0].Plot.Axes.GetLimits();
-        return (limits.Left, limits.Right);
-    }
-
     private static void Click(Form f, string button) => Ui.Find<Button>(f, b => b.Text == button).PerformClick();
 
     [Fact]
@@ -113,10 +107,10 @@ public class MainFormTests
             Ui.Find<TextBox>(form).Text = "";
 
             Click(form, "Zoom +");
-            var (min, max) = ViewX(form);
+            var (min, max) = Ui.ViewX(form);
             Ui.Find<ComboBox>(form).SelectedItem = "MAP";
             Assert.Equal(new[] { "Time", "RPM", "ECT", "AFR" }, list.Items.Cast<string>());
-            var (newMin, newMax) = ViewX(form);
+            var (newMin, newMax) = Ui.ViewX(form);
             Assert.Equal(max - min, newMax - newMin, 6);
 
             Click(form, "Clear all");
@@ -163,12 +157,12 @@ public class MainFormTests
             Ui.Raise(fp, "OnMouseDown", new MouseEventArgs(MouseButtons.Left, 1, x1, y, 0));
             Ui.Raise(fp, "OnMouseMove", new MouseEventArgs(MouseButtons.Left, 0, x2, y, 0));
             Ui.Raise(fp, "OnMouseUp", new MouseEventArgs(MouseButtons.Left, 1, x2, y, 0));
-            Assert.Equal((from, to), ViewX(form));
+            Assert.Equal((from, to), Ui.ViewX(form));
 
             Ui.Raise(fp, "OnDoubleClick", EventArgs.Empty);
-            Assert.Equal((0, 19.9), ViewX(form));
+            Assert.Equal((0, 19.9), Ui.ViewX(form));
             Click(form, "Zoom +");
-            Assert.Equal(19.9 / 2, ViewX(form).Max - ViewX(form).Min, 6);
+            Assert.Equal(19.9 / 2, Ui.ViewX(form).Max - Ui.ViewX(form).Min, 6);
         });
     }
 
@@ -186,7 +180,7 @@ public class MainFormTests
 
             Click(form, "Zoom +");
             grid.CurrentCell = grid[0, 100];              // t = 10.0 s
-            var (min, max) = ViewX(form);
+            var (min, max) = Ui.ViewX(form);
             Assert.Equal(10, (min + max) / 2, 6);
 
             var fp = Plots(form)[0];
@@ -194,7 +188,7 @@ public class MainFormTests
             var px = fp.Plot.GetPixel(new ScottPlot.Coordinates(12.0, 0));
             Ui.Raise(fp, "OnMouseMove", new MouseEventArgs(MouseButtons.None, 0, (int)Math.Round(px.X), (int)fp.Plot.LastRender.DataRect.VerticalCenter, 0));
             Assert.Equal(120, grid.SelectedRows[0].Index);
-            Assert.Equal((min, max), ViewX(form));        // the hover does not move the chart back
+            Assert.Equal((min, max), Ui.ViewX(form));        // the hover does not move the chart back
         });
     }
 

@@ -8,12 +8,6 @@ namespace SolvaLin.Tests;
 /// <summary>The chart's view clamps and its Y fitting.</summary>
 public class TimeSeriesViewTests
 {
-    private static (double Min, double Max) ViewX(TimeSeriesView chart)
-    {
-        var limits = Ui.Find<FormsPlot>(chart).Plot.Axes.GetLimits();
-        return (limits.Left, limits.Right);
-    }
-
     private static TimeSeriesView Chart(LogTable table)
     {
         var chart = new TimeSeriesView { Size = new Size(800, 400) };
@@ -29,16 +23,16 @@ public class TimeSeriesViewTests
         {
             using var chart = Chart(table);
             chart.ZoomAround(10, 1e-9);
-            var (min, max) = ViewX(chart);
+            var (min, max) = Ui.ViewX(chart);
             Assert.Equal(19.9 / 200 * 4, max - min, 6);
             Assert.Equal(10, (min + max) / 2, 6);
 
             chart.ZoomAround(double.NaN, 1000);   // wider than the log
-            Assert.Equal((0, 19.9), ViewX(chart));
+            Assert.Equal((0, 19.9), Ui.ViewX(chart));
 
             chart.ZoomAround(5, 0.25);
             chart.PanBy(10);
-            (min, max) = ViewX(chart);
+            (min, max) = Ui.ViewX(chart);
             Assert.Equal(19.9, max, 6);
             Assert.Equal(19.9 / 4, max - min, 6);
         });

@@ -89,6 +89,13 @@ internal static class Ui
     public static T Find<T>(Control root, Func<T, bool>? match = null) where T : Control =>
         All(root).OfType<T>().First(c => match == null || match(c));
 
+    /// <summary>The X range the first chart panel under root shows.</summary>
+    public static (double Min, double Max) ViewX(Control root)
+    {
+        var limits = Find<ScottPlot.WinForms.FormsPlot>(root).Plot.Axes.GetLimits();
+        return (limits.Left, limits.Right);
+    }
+
     /// <summary>Calls a protected On… event method, as the window system would.</summary>
     public static void Raise(object target, string method, EventArgs args) =>
         target.GetType().GetMethod(method, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public,
