@@ -1088,7 +1088,7 @@ public sealed class TimeSeriesView : UserControl
     {
         try
         {
-            using var bmp = RenderToBitmap();
+            var bmp = RenderToBitmap();
             if (bmp != null) Clipboard.SetImage(bmp);
         }
         catch { /* clipboard can be transiently locked */ }

@@ -241,6 +241,18 @@ public class MainFormTests
     }
 
     [Fact]
+    public void CopiedChartImageCanStillBeReadFromTheClipboard()
+    {
+        var path = Log("copy.csv");
+        Ui.Run(() =>
+        {
+            using var form = Open(path);
+            Menu(form, "File", "Copy Chart Image").PerformClick();
+            Clipboard.GetImage();
+        });
+    }
+
+    [Fact]
     public void WatchedFolderOffersANewLogAndOpensItOnYes()
     {
         var path = Log("watch/first.csv");
