@@ -245,11 +245,12 @@ public sealed class Heatmap3DView : UserControl
 
         _loadMin = ldMin;
         // A flat load column would make the step zero and divide by zero in LoadBin; everything
-        // goes into one row instead.
+        // goes into one row instead, centred on the constant so its header shows that value.
         if (Math.Abs(ldMax - ldMin) < 1e-9)
         {
             _loadBins = 1;
             _loadStepSize = 1;
+            _loadMin = ldMin - 0.5;
         }
         else
         {
