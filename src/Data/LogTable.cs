@@ -136,8 +136,8 @@ public sealed class LogTable
         if (string.IsNullOrWhiteSpace(s)) return false;
         // The invariant culture is tried first so "1.5" parses the same on any machine.
         if (double.TryParse(s, NumberStyles.Float, CultureInfo.InvariantCulture, out v)) return true;
-        // A lone comma without a point is read as a decimal comma: "1,5" gives 1.5. Thousands
-        // groups such as "1,234" were already accepted by the invariant parse.
+        // A lone comma without a point is read as a decimal comma: "1,5" gives 1.5. "1,234" gives
+        // 1.234 as well, since a cell alone cannot tell a thousands group from three decimals.
         if (s.IndexOf(',') >= 0 && s.IndexOf('.') < 0
             && double.TryParse(s.Replace(',', '.'), NumberStyles.Float, CultureInfo.InvariantCulture, out v)) return true;
         if (double.TryParse(s, NumberStyles.Float, CultureInfo.CurrentCulture, out v)) return true;
