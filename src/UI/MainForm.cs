@@ -275,6 +275,7 @@ public sealed class MainForm : Form
             if (_suppressChecks || _table == null || _cboX.SelectedItem == null) return;
             _chart.SetXColumn((string)_cboX.SelectedItem, resetView: false);
             FillChannelList();
+            ChannelsChanged();
         };
         barTop.Controls.Add(_cboX);
 
@@ -531,8 +532,10 @@ public sealed class MainForm : Form
     private void ChannelsChanged()
     {
         if (_table == null) return;
-        // Unlike OrderedChecked, only channels in the current table are passed to the chart.
-        var ordered = _table.NumericColumns().Where(c => _checked.Contains(c)).ToList();
+        // Unlike OrderedChecked, only channels in the current table are passed to the chart, and
+        // the X column is left out as in ApplyTable.
+        var ordered = _table.NumericColumns().Where(c => _checked.Contains(c)
+                       && !string.Equals(c, _cboX.SelectedItem as string, StringComparison.OrdinalIgnoreCase)).ToList();
         _chart.SetChannels(ordered);
         _settings.LastCheckedY = OrderedChecked();
     }
