@@ -754,8 +754,9 @@ public sealed class MainForm : Form
 
     private async Task HandleWatchTick()
     {
-        // _promptOpen stops a second prompt from stacking while one is open. Anything queued in
-        // the meantime stays in _pendingFiles until a later event restarts the timer.
+        // _promptOpen stops a second prompt from stacking while a file is awaited or its prompt is
+        // open. Anything queued in the meantime stays in _pendingFiles until a later event
+        // restarts the timer.
         if (_promptOpen || _pendingFiles.Count == 0) return;
 
         // Only the most recently written file of the burst is offered. Paths that vanished before
@@ -769,12 +770,12 @@ public sealed class MainForm : Form
         if (_table != null && string.Equals(Path.GetFullPath(_table.SourcePath), newest.FullName, StringComparison.OrdinalIgnoreCase))
             return;
 
-        // Wait until the writer releases it.
-        if (!await WaitForFileReady(newest.FullName, TimeSpan.FromSeconds(6))) return;
-
         _promptOpen = true;
         try
         {
+            // Wait until the writer releases it. A file still being written is queued again, so a
+            // live log is offered once its writer stops.
+            if (!await WaitForFileReady(newest.FullName, TimeSpan.FromSeconds(6))) { QueueWatched(newest.FullName); return; }
             var ans = MessageBox.Show(this,
                 "New log detected:\n\n" + newest.Name + "\n\nOpen it now?",
                 "New file found", MessageBoxButtons.YesNo, MessageBoxIcon.Question);

@@ -269,6 +269,18 @@ public class MainFormTests
             }
             Assert.Equal(new[] { "New file found" }, Ui.Dialogs);
 
+            // A logger that keeps writing past the six-second wait is offered once it stops.
+            using (Ui.Answer(DialogResult.Yes))
+            {
+                using (var live = new StreamWriter(Path.Combine(Path.GetDirectoryName(path)!, "live.csv")))
+                {
+                    live.Write(Ui.HondaLog(0));
+                    var clock = System.Diagnostics.Stopwatch.StartNew();
+                    Ui.WaitFor(() => { live.WriteLine("1,1000,30,80,14.7"); live.Flush(); return clock.Elapsed.TotalSeconds > 8; }, "the logger");
+                }
+                Ui.WaitFor(() => form.Text.EndsWith("live.csv"), "the live log to open");
+            }
+
             Ui.Find<StatusStrip>(form).Items[2].PerformClick();
             Assert.EndsWith("Not watching", Status(form));
         });
