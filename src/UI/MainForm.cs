@@ -529,14 +529,18 @@ public sealed class MainForm : Form
         }
     }
 
+    /// <summary>
+    /// Unlike OrderedChecked, only channels in the current table are passed to the chart. The X
+    /// column is excluded just as FillChannelList excludes it from the list, so a channel is never
+    /// plotted against itself.
+    /// </summary>
+    private List<string> PlottedChannels() => _table!.NumericColumns().Where(c => _checked.Contains(c)
+        && !string.Equals(c, _cboX.SelectedItem as string, StringComparison.OrdinalIgnoreCase)).ToList();
+
     private void ChannelsChanged()
     {
         if (_table == null) return;
-        // Unlike OrderedChecked, only channels in the current table are passed to the chart, and
-        // the X column is left out as in ApplyTable.
-        var ordered = _table.NumericColumns().Where(c => _checked.Contains(c)
-                       && !string.Equals(c, _cboX.SelectedItem as string, StringComparison.OrdinalIgnoreCase)).ToList();
-        _chart.SetChannels(ordered);
+        _chart.SetChannels(PlottedChannels());
         _settings.LastCheckedY = OrderedChecked();
     }
 
@@ -624,11 +628,7 @@ public sealed class MainForm : Form
         FillChannelList();
         _grid.SetTable(table);
 
-        // The X column is excluded here just as FillChannelList excludes it from the list, so a
-        // channel is never plotted against itself.
-        var ordered = table.NumericColumns().Where(c => _checked.Contains(c)
-                       && !string.Equals(c, _cboX.SelectedItem as string, StringComparison.OrdinalIgnoreCase)).ToList();
-        _chart.SetData(table, _cboX.SelectedItem as string, ordered);
+        _chart.SetData(table, _cboX.SelectedItem as string, PlottedChannels());
         _page3D.SetTable(table);
 
         Text = $"{AppName} — {Path.GetFileName(table.SourcePath)}";
