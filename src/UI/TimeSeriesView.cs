@@ -3,7 +3,6 @@ using System.Drawing.Drawing2D;
 using ScottPlot;
 using ScottPlot.Plottables;
 using ScottPlot.WinForms;
-using Button = System.Windows.Forms.MouseButtons;
 using Color = System.Drawing.Color;
 using Rectangle = System.Drawing.Rectangle;
 using ToolStripItem = System.Windows.Forms.ToolStripItem;
@@ -891,8 +890,8 @@ public sealed class TimeSeriesView : UserControl
         // pointer exactly, even while ApplyView changes the axes underneath.
         _dragUnitsPerPx = (_viewMax - _viewMin) / panelPx;
 
-        if (e.Button == Button.Left) _drag = Drag.Select;
-        else if (e.Button == Button.Right || e.Button == Button.Middle) _drag = Drag.Pan;
+        if (e.Button == MouseButtons.Left) _drag = Drag.Select;
+        else if (e.Button == MouseButtons.Right || e.Button == MouseButtons.Middle) _drag = Drag.Pan;
     }
 
     private void OnMouseMove(PlotPanel p, MouseEventArgs e)
@@ -954,7 +953,7 @@ public sealed class TimeSeriesView : UserControl
             }
             else RenderAll();                            // just clear the highlight
         }
-        else if (drag == Drag.Pan && !_dragMoved && e.Button == Button.Right)
+        else if (drag == Drag.Pan && !_dragMoved && e.Button == MouseButtons.Right)
         {
             // A right-click without dragging opens the context menu.
             _menu.Show(p.Fp, e.Location);
