@@ -347,11 +347,11 @@ public sealed class Heatmap3DView : UserControl
             var b = _displayToBin[di];
             for (var c = 0; c < _rpmCols; c++)
             {
-                var val2 = double.NaN;
+                var cellValue = double.NaN;
                 if (cnt[b, c] > 0)
                 {
                     // Any unrecognised aggregate name falls back to Max.
-                    val2 = agg switch
+                    cellValue = agg switch
                     {
                         "Min" => vmin[b, c],
                         "Mean" => sum[b, c] / cnt[b, c],
@@ -360,18 +360,18 @@ public sealed class Heatmap3DView : UserControl
                     };
                     // The colour range spans only the shown aggregate values, so it changes with
                     // the Show choice.
-                    if (val2 < _vMin)
+                    if (cellValue < _vMin)
                     {
-                        _vMin = val2;
+                        _vMin = cellValue;
                     }
 
-                    if (val2 > _vMax)
+                    if (cellValue > _vMax)
                     {
-                        _vMax = val2;
+                        _vMax = cellValue;
                     }
                 }
 
-                _cell[di, c] = val2;
+                _cell[di, c] = cellValue;
                 _firstRow[di, c] = first[b, c];
             }
         }
